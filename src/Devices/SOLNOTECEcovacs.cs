@@ -242,12 +242,12 @@ namespace SOLNOTEC.Devices
                 if (!vacuum.isAvailable)
                     vacuum.setOnline(true);
                 changed |= vacuum.apply("stats", status);
-                changed |= vacuum.apply("battery", sendAction(vacuum, "getBattery", null));
+                changed |= vacuum.apply("getBattery", sendAction(vacuum, "getBattery", null));
                 // The state command depends on the model: work state, then clean info v2, then the
                 // legacy clean info.
                 string stateKey = vacuum.model.workState ? "getWorkState" : (vacuum.model.cleanV2 ? "getCleanInfo_V2" : "getCleanInfo");
                 changed |= vacuum.apply(stateKey, sendAction(vacuum, stateKey, null));
-                changed |= vacuum.apply("lifeSpan", sendAction(vacuum, "getLifeSpan", null));
+                changed |= vacuum.apply("getLifeSpan", sendAction(vacuum, "getLifeSpan", null));
                 if (init)
                 {
                     // The results of these init-only reads do not count toward changed. The update
