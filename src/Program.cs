@@ -1,13 +1,19 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
 
 namespace SOLNOTEC
 {
     // The host's part: creates the Ecovacs integration, gives it its settings and console, keeps its token
-    // blob in a file and prints what it hands back.
+    // blob in a file, prints what it hands back and drives the added devices from typed lines.
     public static class Program
     {
+        const string forms = "Forms: ID start | ID stop | ID program NAME | ID command COMMAND | ID mode MODE CHOICE";
+        static readonly object lockDevices = new object();
+        static readonly Dictionary<string, SOLNOTECApplianceDevice> devices = new Dictionary<string, SOLNOTECApplianceDevice>();
+
         public static int Main(string[] args)
         {
             if (args.Length == 4 && args[0] == "check")
@@ -25,15 +31,38 @@ namespace SOLNOTEC
             string tokenFile = Environment.GetEnvironmentVariable("ECOVACS_TOKEN_FILE") ?? "ecovacs-token.json";
             using (SOLNOTECEcovacs ecovacs = create())
             {
-                ecovacs.onAdd = device => Console.WriteLine("[ADD] " + device);
+                ecovacs.onAdd = device =>
+                {
+                    lock (lockDevices) devices[device.ID] = device;
+                    Console.WriteLine("[ADD] " + device);
+                };
                 ecovacs.onUpdate = device => Console.WriteLine("[UPDATE] " + device);
                 ecovacs.onAlert = (vacuum, alert) => Console.WriteLine("[ALERT] " + vacuum.Name + ": " + alert);
                 ecovacs.onToken = blob => File.WriteAllText(tokenFile, blob);
                 string saved = File.Exists(tokenFile) ? File.ReadAllText(tokenFile) : string.Empty;
                 Console.WriteLine("Link: " + ecovacs.Link(args[0], args[1], args[2], saved));
-                while (Console.ReadLine() != null) { }
+                string line;
+                while ((line = Console.ReadLine()) != null) drive(line);
             }
             return 0;
+        }
+
+        // One typed line: ID start | ID stop | ID program NAME | ID command COMMAND | ID mode MODE CHOICE.
+        static void drive(string line)
+        {
+            string[] words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            if (words.Length == 0) return;
+            SOLNOTECApplianceDevice device;
+            lock (lockDevices) devices.TryGetValue(words[0], out device);
+            if (device == null) { Console.WriteLine("No device " + words[0] + " was added. " + forms); return; }
+            string verb = words.Length > 1 ? words[1] : string.Empty;
+            string[] mode = words.Length == 3 ? words[2].Split(' ', 2, StringSplitOptions.TrimEntries) : new string[0];
+            if (verb == "start" && words.Length == 2) device.setStart();
+            else if (verb == "stop" && words.Length == 2) device.setStop();
+            else if (verb == "program" && words.Length == 3) device.setProgram(words[2]);
+            else if (verb == "command" && words.Length == 3) device.setCommand(words[2]);
+            else if (verb == "mode" && mode.Length == 2) device.setMode(mode[0], mode[1]);
+            else Console.WriteLine("Not a line of these forms: " + line + ". " + forms);
         }
 
         static SOLNOTECEcovacs create()
