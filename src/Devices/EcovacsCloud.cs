@@ -151,6 +151,8 @@ namespace SOLNOTEC.Devices {
             // Sign-in is refused up front for this country value, before any request is sent.
             if (country == ae.kw(92539871)) {
                 lastError = ae.kw(92539860);
+                refused = false;
+                verify = false;
                 return false;
             }
 

@@ -59,7 +59,7 @@ namespace SOLNOTEC.Devices
                 linkHost=host;linkPort=port;
                 t=new SOLNOTECTcp();
                 t.useTls=true;t.tlsHost=host;
-                t.autoReconnect=true;t.reconnectDelay=60;t.connectTimeout=10;
+                t.autoReconnect=false;t.reconnectDelay=60;t.connectTimeout=10;
                 t.onConsole=onConsole;t.onException=onException;
                 SOLNOTECMqtt m=new SOLNOTECMqtt();
                 m.clientId=s.uid+ae.kw(92545424)+s.deviceId;

@@ -517,9 +517,9 @@ namespace SOLNOTEC.Devices
 			foreach(var command in commands)
 				switch(command.id)
 				{
-					// Pause is offered only while running in a phase that also set the return
+					// Pause is offered only while running in a phase that did not set the return
 					// flag.
-					case cPause : command.enabled = status == SOLNOTECApplianceStatus.running && Return; break;
+					case cPause : command.enabled = status == SOLNOTECApplianceStatus.running && !Return; break;
 					case cResume: command.enabled = status == SOLNOTECApplianceStatus.paused; break;
 					default     : command.enabled = isAvailable; break;
 				}
