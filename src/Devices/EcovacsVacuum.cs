@@ -112,7 +112,7 @@ namespace SOLNOTEC.Devices
 														 { 417, "Tilted" },
 														 { 418, "Too Steep" }
 		                                             };
-		private readonly static string[] roomErrors =
+		private readonly static string[] roomNames =
 		{
 			"Other Error",           //    0:
 			"Living Room",           //    1:
@@ -397,8 +397,8 @@ namespace SOLNOTEC.Devices
 			if(name.Length > 0) return name;
 			
 			int id = EcovacsText.num(subset["roomType"]  ?? subset["mid"]).GetValueOrDefault();
-			if(id <= 0  || id >= roomErrors.Length) return string.Empty;
-			return roomErrors[id];
+			if(id <= 0  || id >= roomNames.Length) return string.Empty;
+			return roomNames[id];
 		}
 
 		#endregion
@@ -409,8 +409,7 @@ namespace SOLNOTEC.Devices
 		/// </summary>
 		void update()
 		{
-			string hint; var paused = false; var done = false; bool Return = false;
-			var err = string.Empty;
+			string hint; var paused = false; var running = false; var ending = false;
 
 			var cleaning = cleanType == "14" ? "Cleaning"
 				: cleanType == "wash" ? "Washing"
@@ -428,7 +427,7 @@ namespace SOLNOTEC.Devices
 				}
 				else if(workSubState == "cleaning" || workSubState == "auto")
 				{
-					done = true;
+					running = true;
 					hint = "Cleaning";
 				}
 				else if(workSubState == "goCharging")
@@ -445,7 +444,7 @@ namespace SOLNOTEC.Devices
 				}
 				else if(workState == "drying")
 				{
-					done = Return = true;
+					running = ending = true;
 					hint = "Cleaning";
 				}
 				else
@@ -462,18 +461,18 @@ namespace SOLNOTEC.Devices
 				}
 				else if(motion == "cleaning")
 				{
-					done = true;
+					running = true;
 					hint = "Cleaning";
 				}
 				else
 				{
-					done = Return = true;
+					running = ending = true;
 					hint = state == "goWash" ? "Going to station" : cleaning;
 				}
 			}
 			else if(state == "cleaning")
 			{
-				done = true;
+				running = true;
 				hint = "Cleaning";
 			}
 			else if(charging == true)
@@ -490,17 +489,17 @@ namespace SOLNOTEC.Devices
 			}
 
 
-			err = errCode != 0 ? sErrorCode.TryGetValue(errCode, out var e) ? e : $"Error {errCode}" : alarm ? "Error" : string.Empty;
+			var err = errCode != 0 ? sErrorCode.TryGetValue(errCode, out var e) ? e : $"Error {errCode}" : alarm ? "Error" : string.Empty;
 
 			if(!isAvailable) status = SOLNOTECApplianceStatus.offline;
 			else if(paused) status = SOLNOTECApplianceStatus.paused;
-			else if(done)
+			else if(running)
 			{
 				status = SOLNOTECApplianceStatus.running;
 				// Latches once a run reaches a returning or finishing phase. After that, leaving
 				// the running state shows "finished" instead of "idle" until the next non-resume
 				// start clears it.
-				ended |= Return;
+				ended |= ending;
 			}
 			else if(ended) status = SOLNOTECApplianceStatus.finished;
 			else if(hint.Length == 0) status = SOLNOTECApplianceStatus.unknown;
@@ -517,9 +516,8 @@ namespace SOLNOTEC.Devices
 			foreach(var command in commands)
 				switch(command.id)
 				{
-					// Pause is offered only while running in a phase that did not set the return
-					// flag.
-					case cPause : command.enabled = status == SOLNOTECApplianceStatus.running && !Return; break;
+					// Pause is offered only while running in a phase that is not ending.
+					case cPause : command.enabled = status == SOLNOTECApplianceStatus.running && !ending; break;
 					case cResume: command.enabled = status == SOLNOTECApplianceStatus.paused; break;
 					default     : command.enabled = isAvailable; break;
 				}
@@ -570,27 +568,24 @@ namespace SOLNOTEC.Devices
 
 			if(model.cleanV2)
 			{
-				var id = "onWorkClean_V2";
 				var work = !single ? new JObject { ["type"] = "1" }
 								   : new JObject { ["type"] = "14"
 									             , ["value"] = room
 												 };
-				execute(id, new JObject { ["benum"] = "0"
+				execute("onWorkClean_V2", new JObject { ["benum"] = "0"
 									    , ["tWorkGen"] = work });
 				
 			}
 			else if(single)
 			{
-				var id = "clean";
-				execute(id, new JObject { ["benum"]    = "0"
+				execute("clean", new JObject { ["benum"]    = "0"
 					                    , ["type"]     = "14"
 									    , ["tWorkGen"] = room
 									    , ["operate"]  = 1 });
 			}
 			else
 			{
-				var id = "clean";
-				execute(id, new JObject { ["benum"] = "0"
+				execute("clean", new JObject { ["benum"] = "0"
 									    , ["type"]  = "1" });
 			}
 		}
@@ -617,20 +612,10 @@ namespace SOLNOTEC.Devices
 			{
 				case cPause  : setModelCommand(cPause); break; // Pause
 				case cResume : setModelCommand(cResume); break; // Resume
-				case cDock : {
-					var id1 = "onWorkOperates_V2";
-					var work = new JObject {["benum"] = "9"};
-					execute(id1, work);
-					break;
-				}
+				case cDock : execute("onWorkOperates_V2", new JObject {["benum"] = "9"}); break;
 
-				case cLocate : {
-					var id1 = "onLocate";
-					var work = new JObject { ["operate"] = 1
-										   , ["Speed"]   = 30 };
-					execute(id1, work);
-					break;
-				}
+				case cLocate : execute("onLocate", new JObject { ["operate"] = 1
+											   , ["Speed"]   = 30 }); break;
 			}
 		}
 
@@ -641,32 +626,24 @@ namespace SOLNOTEC.Devices
 			if(id == cSuction)
 			{
 				// Unrecognised choices map to -1 and send nothing.
-				int suckie = choice == "Quiet" ? 1000
+				int suct = choice == "Quiet" ? 1000
 				           : choice == "Strong" ? 0
 						   : choice == "Max" ? 1
 						   : choice == "Max+" ? 2
 						   : -1;
-				if(suckie >= 0)
-				{
-					var id1 = "onPushSuct";
-					var set = new JObject { ["suct"]  = suckie };
-					execute(id1, set);
-				}
+				if(suct >= 0)
+					execute("onPushSuct", new JObject { ["suct"]  = suct });
 			}
 			else if(id == cWater)
 			{
-				int chargie = choice == "Static" ? 1
+				int level = choice == "Static" ? 1
 						   : choice == "Wetness" ? 2
 						   : choice == "Warm" ? 3
 						   : choice == "Hot Air" ? 4
 						   : 0;
 				// Only levels 1 to 4 are sent, and an unknown choice is ignored.
-				if(chargie > 0) // can't turn off charge.
-				{
-					var id1 = "onPlateCharge";
-					var set = new JObject {["charge"] = chargie};
-					execute(id1, set);
-				}
+				if(level > 0) // can't turn off charge.
+					execute("onPlateCharge", new JObject {["charge"] = level});
 			}
 		}
 		private void setModelCommand(string command)
