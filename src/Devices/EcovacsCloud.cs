@@ -250,8 +250,8 @@ namespace SOLNOTEC.Devices {
                     if (returnedUid.Length > 0) session.uid = returnedUid;
                     session.token = EcovacsText.str(result[ae.kw(92540935)]);
 
-                    var hours = EcovacsText.str(result[ae.kw(92541014)]);
-                    if (!long.TryParse(hours, out var expires) || expires <= 0) {
+                    var lifetime = EcovacsText.str(result[ae.kw(92541014)]);
+                    if (!long.TryParse(lifetime, out var expires) || expires <= 0) {
                         // Used when the lifetime is missing, unparsable or not positive: 7 days
                         // expressed in milliseconds.
                         expires = 7 * 24 * 60 * 60 * 1000L;
@@ -405,7 +405,7 @@ namespace SOLNOTEC.Devices {
         };
 
         // Adds query parameters to a body and signs the whole request.
-        private static void sign(Dictionary<string, string> body, Dictionary<string, string> query, string timestampField, string timestampFormat) {
+        private static void sign(Dictionary<string, string> body, Dictionary<string, string> query, string key, string secret) {
             // Keys are sorted with ordinal comparison so the signature does not depend on
             // insertion order or culture. When a key appears in both dictionaries, the body value
             // wins.
@@ -413,12 +413,12 @@ namespace SOLNOTEC.Devices {
             foreach (var pair in query) all[pair.Key] = pair.Value;
             foreach (var pair in body) all[pair.Key] = pair.Value;
 
-            // Pairs are joined with no separator between them, and timestampField and
-            // timestampFormat frame the whole string. The body dictionary is changed in place: two
-            // entries are added after the signature is computed, so they are not part of what is
-            // signed.
-            var signed = timestampField + string.Concat(all.Select(pair => pair.Key + "=" + pair.Value)) + timestampFormat;
-            body[ae.kw(92544109)] = timestampField;
+            // Pairs are joined with no separator between them, and key and secret frame the whole
+            // string. The body dictionary is changed in place: two entries, the key and the
+            // signature, are added after the signature is computed, so they are not part of what
+            // is signed. The secret is never sent.
+            var signed = key + string.Concat(all.Select(pair => pair.Key + "=" + pair.Value)) + secret;
+            body[ae.kw(92544109)] = key;
             body[ae.kw(92544122)] = md5(signed);
         }
 
@@ -447,8 +447,8 @@ namespace SOLNOTEC.Devices {
             return http;
         }
 
-        private JObject getJson(string p) {
-            onConsole?.Invoke(ae.kw(92544137) + p);
+        private JObject getJson(string url) {
+            onConsole?.Invoke(ae.kw(92544137) + url);
             try {
                 SOLNOTECHttp http;
                 string result;
@@ -458,7 +458,7 @@ namespace SOLNOTEC.Devices {
                     http = client();
                     if (http == null) return null;
                     http.ClearDefaultHeaders();
-                    result = http.getString(p, 1);
+                    result = http.getString(url, 1);
                     // lastError records why there was no reply; the caller just receives null.
                     if (!http.Answered) {
                         lastError = ae.kw(92544145) + http.NoAnswerReason;
@@ -474,12 +474,12 @@ namespace SOLNOTEC.Devices {
             }
         }
 
-        private JObject postJson(string p, JObject body) {
-            return postJson(p, body, out _);
+        private JObject postJson(string url, JObject body) {
+            return postJson(url, body, out _);
         }
 
-        private JObject postJson(string p, JObject body, out bool answered) {
-            onConsole?.Invoke(ae.kw(92544213) + p);
+        private JObject postJson(string url, JObject body, out bool answered) {
+            onConsole?.Invoke(ae.kw(92544213) + url);
             answered = false;
             try {
                 SOLNOTECHttp http;
@@ -487,7 +487,7 @@ namespace SOLNOTEC.Devices {
                 lock (sync) {
                     http = client();
                     if (http == null) return null;
-                    result = http.postString(p, body.ToString(Formatting.None), new Dictionary<string, string> { [ae.kw(92544314)] = ae.kw(92544267) }, ae.kw(92544190));
+                    result = http.postString(url, body.ToString(Formatting.None), new Dictionary<string, string> { [ae.kw(92544314)] = ae.kw(92544267) }, ae.kw(92544190));
                     // answered is set before the empty-reply check, so callers can tell "no reply"
                     // from "empty reply".
                     answered = http.Answered;
