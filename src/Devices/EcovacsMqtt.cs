@@ -95,16 +95,16 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke(ae.kw(92545480)+topic+ae.kw(92538156)+json);
             try
             {
-                string[] p=topic.Split(new char[]{'/'});
+                string[] parts=topic.Split(new char[]{'/'});
                 // Only topics with at least four segments and the expected second segment,
-                // carrying a JSON object, are passed on; p[3] and p[2] go to onEvent in that
+                // carrying a JSON object, are passed on; parts[3] and parts[2] go to onEvent in that
                 // order.
-                if(p.Length<4||p[1]!=ae.kw(92545583)||string.IsNullOrEmpty(json)||json[0]!='{')return;
+                if(parts.Length<4||parts[1]!=ae.kw(92545583)||string.IsNullOrEmpty(json)||json[0]!='{')return;
                 JObject j=JObject.Parse(json);
                 // Unwraps the nested body when present, falling back to the outer body or the
                 // whole message.
                 JToken body=j[ae.kw(92541679)]?[ae.kw(92542714)]??j[ae.kw(92541679)]??j;
-                onEvent?.Invoke(p[3],p[2],body);
+                onEvent?.Invoke(parts[3],parts[2],body);
             }
             catch(Exception err){onException?.Invoke(ae.kw(92545573),err);}
         }

@@ -25,15 +25,15 @@ namespace SOLNOTEC.Devices
         readonly EcovacsMqtt mqtt = new EcovacsMqtt();
         readonly HashSet<string> discovered = new HashSet<string>();
         string loginPassword = string.Empty;
-        readonly HashSet<string> developed = new HashSet<string>();
+        readonly HashSet<string> initialized = new HashSet<string>();
         DateTime lastNudge = DateTime.MinValue;
-        int refreshGrowth = 900;
+        int refreshWindow = 900;
 
         public SOLNOTECEcovacs()
         {
             mqtt.onEvent = deviceEvent;
             mqtt.onReady = mqttReady;
-            mqtt.onRefused = deviceTimedOut;
+            mqtt.onRefused = mqttRefused;
         }
 
         public Dictionary<string, EcovacsVacuum> Devices { get; private set; } = 
@@ -232,7 +232,7 @@ namespace SOLNOTEC.Devices
             {
                 // A vacuum whose full first read never completed keeps doing the full init read on
                 // every poll until it succeeds.
-                lock (devicesLock) { init |= !developed.Contains(vacuum.info.did); }
+                lock (devicesLock) { init |= !initialized.Contains(vacuum.info.did); }
 
                 bool changed = false;
                 JToken status = sendAction(vacuum, "getStats", null);
@@ -259,7 +259,7 @@ namespace SOLNOTEC.Devices
                     discoverRooms(vacuum);
                     lock (devicesLock)
                     {
-                        developed.Add(vacuum.info.did);
+                        initialized.Add(vacuum.info.did);
                     }
                     announce(vacuum);
                 }
@@ -351,14 +351,14 @@ namespace SOLNOTEC.Devices
                 // window and doubles the window, capped at six hours. Example: 900 grows to 1800,
                 // 3600 and so on up to 21600. A successful refresh sets the window back to 900.
                 double elapsed = (DateTime.UtcNow - lastNudge).TotalSeconds;
-                if (elapsed < refreshGrowth)
+                if (elapsed < refreshWindow)
                 {
                     tokenTimer?.Dispose();
                     // The +1 makes the timer land just past the window edge, so the elapsed time
                     // is not zero on arrival. Replacing tokenTimer also cancels the earlier
                     // scheduled refresh. Only one refresh timer ever exists.
-                    tokenTimer = new SOLNOTECTimer(tickTokenRefresh, (int)(refreshGrowth - elapsed) + 1, false, false);
-                    refreshGrowth = Math.Min(refreshGrowth * 2, 6 * 3600);
+                    tokenTimer = new SOLNOTECTimer(tickTokenRefresh, (int)(refreshWindow - elapsed) + 1, false, false);
+                    refreshWindow = Math.Min(refreshWindow * 2, 6 * 3600);
                     return;
                 }
             }
@@ -387,14 +387,14 @@ namespace SOLNOTEC.Devices
                     lock (devicesLock) { if (!disposed) { tokenTimer?.Dispose(); tokenTimer = new SOLNOTECTimer(tickTokenRefresh, 3600, false, false); } }
                     return;
                 }
-                lock (devicesLock) { refreshGrowth = 900; }
+                lock (devicesLock) { refreshWindow = 900; }
                 refreshToken();
                 mqtt.Link(cloud.mqttHost, mqttPort, cloud.session);
                 // Robots first seen here get registered and get an initial read. Robots already
                 // known only have their info updated. The known flag is taken before ensureVacuum
                 // because ensureVacuum adds the entry itself.
                 foreach (EcovacsRobotInfo robot in cloud.readRobots() ?? new List<EcovacsRobotInfo>())
-                    if (robot.company != "chuangyi") { bool known; lock (devicesLock) { known = Devices.ContainsKey(robot.did); } ensureVacuum(robot); if (!known) { EcovacsVacuum newbie; lock (devicesLock) { Devices.TryGetValue(robot.did, out newbie); } if (newbie != null) ThreadPool.QueueUserWorkItem(o => initVacuum(newbie)); } }
+                    if (robot.company != "chuangyi") { bool known; lock (devicesLock) { known = Devices.ContainsKey(robot.did); } ensureVacuum(robot); if (!known) { EcovacsVacuum vacuum; lock (devicesLock) { Devices.TryGetValue(robot.did, out vacuum); } if (vacuum != null) ThreadPool.QueueUserWorkItem(o => initVacuum(vacuum)); } }
             }
             scheduleTokenRefresh();
         }
@@ -419,7 +419,7 @@ namespace SOLNOTEC.Devices
             base.Dispose();
         }
 
-        void deviceTimedOut(string reason)
+        void mqttRefused(string reason)
         {
             onError?.Invoke("Ecovacs device unreachable: " + reason + " — refreshing the mqtt token");
             requestTokenRefresh();
